@@ -156,7 +156,7 @@ namespace CinematicFemaleHair
         internal static void LogInfo(string message) { Instance.Logger.LogInfo(message); }
         internal static void Error(string message) { Instance.Logger.LogError(message); }
 
-        private void OnDestroy(){PrefabManager.OnVanillaPrefabsAvailable-=Register;harmony?.UnpatchSelf();}
+        private void OnDestroy(){PrefabManager.OnVanillaPrefabsAvailable-=Register;harmony?.UnpatchAll(Guid);}
 
         [HarmonyPatch(typeof(VisEquipment),"SetHairEquipped")]
         private static class AttachPhysics
