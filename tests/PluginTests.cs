@@ -25,7 +25,7 @@ public sealed class PluginTests : IDisposable
 
     public void Dispose()
     {
-        Unload();Console.SetOut(console);File.Delete(Config);
+        Unload();Console.SetOut(console);if(File.Exists(Config))File.Delete(Config);
         foreach(var (name,bytes) in originals) File.WriteAllBytes(Path.Combine(Assets,name),bytes);
     }
 
