@@ -23,7 +23,7 @@ namespace BepInEx
 
     public abstract class BaseUnityPlugin : UnityEngine.MonoBehaviour
     {
-        public PluginInfo Info => new(GetType().Assembly.Location,GetType().GetCustomAttribute<BepInPlugin>());
+        public PluginInfo Info => field??=new(GetType().Assembly.Location,GetType().GetCustomAttribute<BepInPlugin>());
         public ManualLogSource Logger => field??=new(Info.Metadata.Name);
         public ConfigFile Config => field??=new(Path.Combine("BepInEx","config",Info.Metadata.GUID+".cfg"));
     }
